@@ -5,6 +5,8 @@ using Catalog.Dashboard;
 
 namespace RecorderService.Recording;
 
+using WebSocket = System.Net.WebSockets.WebSocket;
+
 /// <summary>
 /// Manages live video streaming via fragmented MP4 over WebSocket.
 /// Streams from the current chunk file of an active source recording.
