@@ -192,3 +192,37 @@ public class ProfileService
         await _db.SaveChangesAsync();
     }
 }
+
+/// <summary>
+/// Unset fields take the defaults CreateAsync gives them.
+/// </summary>
+public record ProfileCreateRequest(
+    string Name,
+    string? Description = null,
+    bool? IsDefault = null,
+    bool? ProcessWhileRecording = null,
+    bool? CreateOneFpsVersion = null,
+    bool? Create32xSpeedup = null,
+    bool? CreateWaveform = null,
+    bool? StoreOriginal = null,
+    bool? CompressRecording = null,
+    int? ChunkDurationSeconds = null,
+    bool? AutoMergeOverlay = null,
+    bool? AutoMergeAudio = null);
+
+/// <summary>
+/// Null fields leave the stored values unchanged.
+/// </summary>
+public record ProfileUpdateRequest(
+    string? Name = null,
+    string? Description = null,
+    bool? IsDefault = null,
+    bool? ProcessWhileRecording = null,
+    bool? CreateOneFpsVersion = null,
+    bool? Create32xSpeedup = null,
+    bool? CreateWaveform = null,
+    bool? StoreOriginal = null,
+    bool? CompressRecording = null,
+    int? ChunkDurationSeconds = null,
+    bool? AutoMergeOverlay = null,
+    bool? AutoMergeAudio = null);

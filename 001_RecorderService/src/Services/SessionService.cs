@@ -474,3 +474,75 @@ public class SessionService
         }
     }
 }
+
+/// <summary>
+/// All filters are optional; Status is first so a status-only request is new SessionListRequest("paused").
+/// </summary>
+public record SessionListRequest(
+    string? Status = null, DateTime? DateFrom = null, int? Offset = null, int? Limit = null);
+
+/// <summary>
+/// Total counts every session matching the filters, not only the Items on this page.
+/// </summary>
+public record SessionListResponse(List<SessionListItem> Items, int Total);
+
+public class SessionListItem
+{
+    public int Id { get; set; }
+    public int? ProfileId { get; set; }
+    public string? Description { get; set; }
+    public DateTime StartedAt { get; set; }
+    public DateTime? EndedAt { get; set; }
+    public int TotalPausedSeconds { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public string PostProcessingStatus { get; set; } = string.Empty;
+    public int ChunkCount { get; set; }
+    public int? ServerId { get; set; }
+    public DateTime? UploadedAt { get; set; }
+}
+
+public class SessionDetails
+{
+    public int Id { get; set; }
+    public int? ProfileId { get; set; }
+    public string? ProfileName { get; set; }
+    public string? Description { get; set; }
+    public DateTime StartedAt { get; set; }
+    public DateTime? EndedAt { get; set; }
+    public DateTime? PausedAt { get; set; }
+    public int TotalPausedSeconds { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public int ChunkCount { get; set; }
+    public int SourceCount { get; set; }
+    public int? ServerId { get; set; }
+    public DateTime? UploadedAt { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public bool CreateOneFpsVersion { get; set; }
+    public bool Create32xSpeedup { get; set; }
+    public bool CreateWaveform { get; set; }
+    public bool StoreOriginal { get; set; }
+    public bool CompressRecording { get; set; }
+    public int ChunkDurationSeconds { get; set; }
+    public bool AutoMergeOverlay { get; set; }
+    public bool AutoMergeAudio { get; set; }
+    public string PostProcessingStatus { get; set; } = string.Empty;
+    public string? PostProcessingError { get; set; }
+    public DateTime? PostProcessedAt { get; set; }
+}
+
+public record SourceRecordingDto(
+    int Id,
+    int SessionId,
+    int? DeviceId,
+    string SourceType,
+    string? SourceName,
+    string? BasePath,
+    double OffsetSeconds,
+    string Status,
+    string? Config,
+    DateTime CreatedAt,
+    bool IsPrimary,
+    bool IsOverlay,
+    SourceRecordingDeviceInfo? Device);
+
+public record SourceRecordingDeviceInfo(string Name, string Type);
