@@ -124,12 +124,11 @@ public class DatabaseInitializer
             return SetupResult.Ok(message, userCreated, dbCreated);
         }
         catch (NpgsqlException ex) when (ex.Message.Contains("password authentication failed") ||
-                                          ex.Message.Contains("no password supplied"))
+                                          ex.Message.Contains("No password has been provided"))
         {
             return SetupResult.Fail("PostgreSQL requires a password for the postgres user.");
         }
-        catch (NpgsqlException ex) when (ex.Message.Contains("Connection refused") ||
-                                          ex.Message.Contains("could not connect"))
+        catch (NpgsqlException ex) when (ex.Message.Contains("Failed to connect"))
         {
             return SetupResult.Fail("Cannot connect to PostgreSQL. Is the service running?");
         }

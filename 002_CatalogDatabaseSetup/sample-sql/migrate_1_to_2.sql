@@ -1,0 +1,1 @@
+ALTER TABLE note ADD COLUMN created_at timestamptz DEFAULT now();
