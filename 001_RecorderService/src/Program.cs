@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Catalog.Dashboard;
 using Catalog.DatabaseSetup;
@@ -118,8 +117,8 @@ app.MapGet("/api/profiles/{id:int}", async (ProfileService s, int id) => OkOrNot
 app.MapPost("/api/profiles", (ProfileService s, ProfileCreateRequest request) => s.CreateAsync(request));
 app.MapPut("/api/profiles/{id:int}", async (ProfileService s, int id, ProfileUpdateRequest request) => OkOrNotFound(await s.UpdateAsync(id, request)));
 app.MapDelete("/api/profiles/{id:int}", async (ProfileService s, int id) => NoContentOrNotFound(await s.DeleteAsync(id)));
-app.MapPost("/api/profiles/{id:int}/devices/{deviceId:int}", async (ProfileService s, int id, int deviceId, JsonElement? config) => NoContentOrNotFound(await s.AddDeviceAsync(id, deviceId, config)));
-app.MapPut("/api/profiles/{id:int}/devices/{deviceId:int}", async (ProfileService s, int id, int deviceId, JsonElement config) => NoContentOrNotFound(await s.UpdateDeviceConfigAsync(id, deviceId, config)));
+app.MapPost("/api/profiles/{id:int}/devices/{deviceId:int}", async (ProfileService s, int id, int deviceId, object? config) => NoContentOrNotFound(await s.AddDeviceAsync(id, deviceId, config)));
+app.MapPut("/api/profiles/{id:int}/devices/{deviceId:int}", async (ProfileService s, int id, int deviceId, object config) => NoContentOrNotFound(await s.UpdateDeviceConfigAsync(id, deviceId, config)));
 app.MapDelete("/api/profiles/{id:int}/devices/{deviceId:int}", async (ProfileService s, int id, int deviceId) => NoContentOrNotFound(await s.RemoveDeviceAsync(id, deviceId)));
 
 // Sessions

@@ -165,7 +165,10 @@ public class DatabaseInitializer
             var psi = new ProcessStartInfo
             {
                 FileName = "sudo",
-                ArgumentList = { "-u", "postgres", "psql", "-c", "\n" + sql + "\n" },
+                // psql takes gexec only in a script, not in -c beside SQL, so the script goes to
+                // its stdin, stopping at the first error.
+                ArgumentList = { "-u", "postgres", "psql", "-v", "ON_ERROR_STOP=1" },
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -175,6 +178,8 @@ public class DatabaseInitializer
             using var process = Process.Start(psi);
             if (process == null)
                 return SetupResult.Fail("Failed to start sudo process");
+            await process.StandardInput.WriteAsync(sql);
+            process.StandardInput.Close();
 
             // Output is redirected but read only after exit; a large stderr could fill the pipe
             // before the process ends.
