@@ -308,6 +308,7 @@ public class RecordingManager
                 var encodingConfig = BuildEncodingConfig(sourceInfo.DeviceConfig, session);
                 var startedRecording = await StartSourceRecording(session.Id, sourceInfo, source, encodingConfig, sessionService);
                 _activeRecordings[startedRecording.SourceRecordingId] = startedRecording;
+                TakeUpFirstChunk(startedRecording, 0);
             }
             catch (Exception ex)
             {
@@ -813,6 +814,12 @@ public class RecordingManager
                     break;
                 }
 
+                // A file already taken up as pending is not counted twice.
+                if (recording.PendingChunkPath == chunkPath)
+                {
+                    return;
+                }
+
                 // FFmpeg is writing to this chunk right now.
                 // If there was a previous pending chunk for this recording, it is now complete —
                 // save it to the database and spawn background processing immediately.
@@ -830,6 +837,21 @@ public class RecordingManager
                 _log.Debug($"FFmpeg started writing chunk: {fileName} (seq {sequence})");
                 return;
             }
+        }
+    }
+
+    /// <summary>
+    /// FFmpeg creates its first chunk file while it starts, before the source is in the active
+    /// recordings, so the watcher found no owner for it. It is taken up here unless the watcher has
+    /// already seen a file of this run.
+    /// </summary>
+    private void TakeUpFirstChunk(ActiveSourceRecording recording, int startSequence)
+    {
+        var firstChunk = Directory.GetFiles(Path.GetDirectoryName(recording.BasePath)!,
+            $"{Path.GetFileNameWithoutExtension(recording.BasePath)}_{startSequence:D4}.*").FirstOrDefault();
+        if (firstChunk != null && (recording.PendingChunkPath == null || recording.PendingChunkSequence < startSequence))
+        {
+            OnNewChunk(recording.SessionId, firstChunk);
         }
     }
 
@@ -1175,6 +1197,7 @@ public class RecordingManager
                 // The same entry object is reused, so its offset, base path and pending chunk
                 // state carry over.
                 _activeRecordings[id] = recording;
+                TakeUpFirstChunk(recording, nextSequence);
 
                 _log.Debug($"Successfully restarted {recording.Source.Name} (PID: {process.Id})");
             }
