@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 // The recorder's singletons, DashboardNotifier's static port and FFmpeg's CPU use are shared, so
@@ -28,8 +29,13 @@ public sealed class RecorderAppFixture : WebApplicationFactory<Program>, IAsyncL
         Environment.SetEnvironmentVariable("Recorder__FfmpegPath", Path.Combine(RepoRoot, "stubs", "ffmpeg-devices"));
     }
 
-    /// <summary>Production keeps the Dashboard link off the dev port that DashboardClientTests listens on.</summary>
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+    /// <summary>
+    /// Production keeps the Dashboard link off the dev port that DashboardClientTests listens on.
+    /// The framework's console logger is left out: it keeps the Console.Out of the first program
+    /// instance, which deadlocks against a second instance's LogWriter in this one process.
+    /// </summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseEnvironment("Production").ConfigureLogging(logging => logging.ClearProviders());
 
     public Task InitializeAsync()
     {
