@@ -40,15 +40,8 @@ public class RecorderApiTests
     private async Task<JsonElement> Post(string url, object? body = null) =>
         await Json(await _client.PostAsJsonAsync(url, body));
 
-    private static async Task WaitUntil(Func<Task<bool>> done, int seconds, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!await done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"Timed out after {seconds}s waiting for {what}");
-            await Task.Delay(250);
-        }
-    }
+    private static async Task WaitUntil(Func<Task<bool>> done, int seconds, string what) =>
+        Assert.True(await RecorderAppFixture.WaitUntil(done, TimeSpan.FromSeconds(seconds)), $"Timed out after {seconds}s waiting for {what}");
 
     /// <summary>A device of the given type in a new profile, with only the cheap chunk outputs on.</summary>
     private async Task<(int ProfileId, int DeviceId)> CreateProfileAsync(string type, string deviceId, object config, int chunkSeconds)

@@ -50,6 +50,19 @@ public sealed class RecorderAppFixture : WebApplicationFactory<Program>, IAsyncL
         Directory.Delete(RecordingsPath, true);
     }
 
+    /// <summary>Polls the condition every 250 ms; false once the timeout has passed without it.</summary>
+    public static async Task<bool> WaitUntil(Func<Task<bool>> condition, TimeSpan timeout)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                return false;
+            await Task.Delay(250);
+        }
+        return true;
+    }
+
     private static string FindRepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);

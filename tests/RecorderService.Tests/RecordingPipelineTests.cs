@@ -71,18 +71,6 @@ public class RecordingPipelineTests
             .Order().ToList();
     }
 
-    private static async Task<bool> WaitUntil(Func<Task<bool>> condition, TimeSpan timeout)
-    {
-        var deadline = DateTime.UtcNow + timeout;
-        while (!await condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                return false;
-            await Task.Delay(250);
-        }
-        return true;
-    }
-
     /// <summary>A test must not leave a session running for the next one.</summary>
     private async Task StopIfActiveAsync()
     {
@@ -98,7 +86,7 @@ public class RecordingPipelineTests
         var sessionId = (await _rm.StartRecording(new RecordingStartRequest(profileId))).SessionId;
         try
         {
-            Assert.True(await WaitUntil(async () => (await SourcesAsync(sessionId)).All(sr => sr.Chunks.Count >= 2), Recording),
+            Assert.True(await RecorderAppFixture.WaitUntil(async () => (await SourcesAsync(sessionId)).All(sr => sr.Chunks.Count >= 2), Recording),
                 "each source saves two chunks while recording");
             var rowsBefore = (await SourcesAsync(sessionId)).Sum(sr => sr.Chunks.Count);
 
@@ -111,7 +99,7 @@ public class RecordingPipelineTests
             var lastBeforePause = paused.ToDictionary(sr => sr.Id, sr => sr.Chunks.Max(c => c.Sequence));
 
             await _rm.ResumeRecording();
-            Assert.True(await WaitUntil(() => Task.FromResult(paused.All(sr => ChunkFiles(sr).Count > sr.Chunks.Count)), Recording),
+            Assert.True(await RecorderAppFixture.WaitUntil(() => Task.FromResult(paused.All(sr => ChunkFiles(sr).Count > sr.Chunks.Count)), Recording),
                 "each source writes a chunk after resume");
 
             await _rm.StopRecording();
@@ -124,7 +112,7 @@ public class RecordingPipelineTests
                 Assert.All(sr.Chunks, c => Assert.True(File.Exists(c.OriginalPath), c.OriginalPath));
             }
 
-            Assert.True(await WaitUntil(async () => (await SessionAsync(sessionId)).PostProcessingStatus == "completed", TimeSpan.FromSeconds(120)),
+            Assert.True(await RecorderAppFixture.WaitUntil(async () => (await SessionAsync(sessionId)).PostProcessingStatus == "completed", TimeSpan.FromSeconds(120)),
                 "post-processing completes");
             Assert.Null((await SessionAsync(sessionId)).PostProcessingError);
             var sources = await SourcesAsync(sessionId);
@@ -179,7 +167,7 @@ public class RecordingPipelineTests
         _app.Services.GetRequiredService<ChunkProcessor>().TriggerProcessing(good.Id);
 
         Task<Chunk> Load(int id) => Db(db => db.Chunks.AsNoTracking().SingleAsync(c => c.Id == id));
-        Assert.True(await WaitUntil(async () => (await Load(good.Id)).IsProcessed && (await Load(broken.Id)).IsFailed, TimeSpan.FromSeconds(60)),
+        Assert.True(await RecorderAppFixture.WaitUntil(async () => (await Load(good.Id)).IsProcessed && (await Load(broken.Id)).IsFailed, TimeSpan.FromSeconds(60)),
             "the good chunk is processed and the broken one fails");
 
         var done = await Load(good.Id);
@@ -230,7 +218,7 @@ public class RecordingPipelineTests
             var monitor = active.Single(r => r.Source.SourceType == "monitor");
 
             audio.Process.Kill(true);
-            Assert.True(await WaitUntil(async () => (await SourcesAsync(sessionId)).Single(sr => sr.Id == audio.SourceRecordingId).Status == "failed",
+            Assert.True(await RecorderAppFixture.WaitUntil(async () => (await SourcesAsync(sessionId)).Single(sr => sr.Id == audio.SourceRecordingId).Status == "failed",
                 TimeSpan.FromSeconds(15)), "the killed source is marked failed");
             Assert.Equal("recording", (await SessionAsync(sessionId)).Status);
             Assert.False(monitor.Process.HasExited);
@@ -239,7 +227,7 @@ public class RecordingPipelineTests
             Assert.Equal(audio.Source.Name, Assert.Single(status.FailedSources).SourceName);
 
             monitor.Process.Kill(true);
-            Assert.True(await WaitUntil(async () => _rm.CurrentSessionId == null && (await SessionAsync(sessionId)).Status == "failed",
+            Assert.True(await RecorderAppFixture.WaitUntil(async () => _rm.CurrentSessionId == null && (await SessionAsync(sessionId)).Status == "failed",
                 TimeSpan.FromSeconds(15)), "the session fails once no source is left");
         }
         finally
