@@ -134,6 +134,9 @@ public class RecorderApiTests
         foreach (var unknown in new[] { "/api/devices/999999", "/api/profiles/999999", "/api/sessions/999999", "/api/chunks/999999" })
             Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync(unknown)).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await _client.PostAsync("/api/recording/stop", null)).StatusCode);
+        var unknownProfile = await _client.PostAsJsonAsync("/api/recording/start", new { profileId = 999999 });
+        Assert.Equal(HttpStatusCode.Conflict, unknownProfile.StatusCode);
+        Assert.Equal("Profile 999999 not found", (await unknownProfile.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
 
     [Fact]

@@ -123,10 +123,10 @@ public class SessionService
 
         // Without a profile, or when the profile id is not found, the defaults below apply, such
         // as 300-second chunks and all derived outputs on except compression and processing while
-        // recording.
+        // recording; the session then links to no profile.
         var session = new Session
         {
-            ProfileId = profileId,
+            ProfileId = profile?.Id,
             Description = description,
             StartedAt = DateTime.UtcNow,
             Status = "recording",
