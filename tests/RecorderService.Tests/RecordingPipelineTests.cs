@@ -134,7 +134,7 @@ public class RecordingPipelineTests
     }
 
     [Fact]
-    public async Task ChunkProcessor_CompressesAndDropsOriginal_AndMarksBrokenChunkFailed()
+    public async Task ChunkProcessor_CompressesAndDropsOriginal_TakesOneFrameChunk_MarksBrokenChunkFailed_ThenMergesEachChunk()
     {
         var profileId = await CreateProfileAsync(new ProfileCreateRequest("", CompressRecording: true, StoreOriginal: false));
         using var scope = _app.Services.CreateScope();
@@ -144,12 +144,16 @@ public class RecordingPipelineTests
         await sessions.StopAsync(session.Id);
 
         var dir = Directory.CreateDirectory(_app.Services.GetRequiredService<RecorderSettings>().GetSessionDirectory(session.Id)).FullName;
-        var source = await sessions.CreateSourceRecordingAsync(session.Id, null, "camera", "X", Path.Combine(dir, "camera_X.ts"));
+        var source = await sessions.CreateSourceRecordingAsync(session.Id, null, "camera", "X", Path.Combine(dir, "camera_X.ts"), isPrimary: true);
+        var overlay = await sessions.CreateSourceRecordingAsync(session.Id, null, "camera", "Y", Path.Combine(dir, "camera_Y.ts"), isOverlay: true);
+        var audio = await sessions.CreateSourceRecordingAsync(session.Id, null, "audio", "Z", Path.Combine(dir, "audio_Z.ts"));
         var goodPath = Path.Combine(dir, "camera_X_0000.ts");
-        var brokenPath = Path.Combine(dir, "camera_X_0001.ts");
-        using (var ffmpeg = Process.Start("ffmpeg",
-            $"-hide_banner -nostdin -loglevel error -f lavfi -i testsrc2=size=320x240:rate=5 -f lavfi -i sine -t 2 -c:v libx264 -c:a aac -f mpegts \"{goodPath}\""))
+        var oneFramePath = Path.Combine(dir, "camera_X_0001.ts");
+        var brokenPath = Path.Combine(dir, "camera_X_0002.ts");
+        foreach (var (path, input) in new[] { (goodPath, "-f lavfi -i sine -t 2 -c:a aac"), (oneFramePath, "-frames:v 1") })
         {
+            using var ffmpeg = Process.Start("ffmpeg",
+                $"-hide_banner -nostdin -loglevel error -f lavfi -i testsrc2=size=320x240:rate=5 {input} -c:v libx264 -f mpegts \"{path}\"");
             await ffmpeg.WaitForExitAsync();
             Assert.Equal(0, ffmpeg.ExitCode);
         }
@@ -157,18 +161,32 @@ public class RecordingPipelineTests
         new Random(7).NextBytes(garbage);
         await File.WriteAllBytesAsync(brokenPath, garbage);
 
-        Chunk NewChunk(int sequence, string path) => new()
+        // Overlay and audio chunks are copies, all made before any chunk row can be processed. Audio
+        // chunks are saved as processed, as the recording manager saves them.
+        var rows = new List<(SourceRecording Source, int Sequence, string Path, bool IsProcessed)>
         {
-            SessionId = session.Id, SourceRecordingId = source.Id, Sequence = sequence,
-            OriginalPath = path, IsOriginalAvailable = true, RecordedAt = DateTime.UtcNow
+            (source, 0, goodPath, false), (source, 1, oneFramePath, false), (source, 2, brokenPath, false)
         };
-        var good = await chunks.SaveAsync(NewChunk(0, goodPath));
-        var broken = await chunks.SaveAsync(NewChunk(1, brokenPath));
+        foreach (var (sequence, path) in new[] { (0, goodPath), (1, oneFramePath) })
+        {
+            rows.Add((overlay, sequence, Path.Combine(dir, $"camera_Y_{sequence:D4}.ts"), false));
+            File.Copy(path, rows[^1].Path);
+            rows.Add((audio, sequence, Path.Combine(dir, $"audio_Z_{sequence:D4}.ts"), true));
+            File.Copy(goodPath, rows[^1].Path);
+        }
+        var saved = new List<Chunk>();
+        foreach (var row in rows)
+            saved.Add(await chunks.SaveAsync(new Chunk
+            {
+                SessionId = session.Id, SourceRecordingId = row.Source.Id, Sequence = row.Sequence,
+                OriginalPath = row.Path, IsOriginalAvailable = true, IsProcessed = row.IsProcessed, RecordedAt = DateTime.UtcNow
+            }));
+        var (good, oneFrame, broken) = (saved[0], saved[1], saved[2]);
         _app.Services.GetRequiredService<ChunkProcessor>().TriggerProcessing(good.Id);
 
         Task<Chunk> Load(int id) => Db(db => db.Chunks.AsNoTracking().SingleAsync(c => c.Id == id));
-        Assert.True(await RecorderAppFixture.WaitUntil(async () => (await Load(good.Id)).IsProcessed && (await Load(broken.Id)).IsFailed, TimeSpan.FromSeconds(60)),
-            "the good chunk is processed and the broken one fails");
+        Assert.True(await RecorderAppFixture.WaitUntil(async () => (await Load(oneFrame.Id)) is { IsProcessed: true } or { IsFailed: true } && (await Load(broken.Id)).IsFailed, TimeSpan.FromSeconds(60)),
+            "the chunks are processed and the broken one fails");
 
         var done = await Load(good.Id);
         Assert.False(done.IsFailed);
@@ -181,9 +199,25 @@ public class RecordingPipelineTests
         Assert.False(done.IsOriginalAvailable);
         Assert.False(File.Exists(goodPath));
 
+        var single = await Load(oneFrame.Id);
+        Assert.True(single.IsProcessed && !single.IsFailed, single.FailReason);
+        Assert.True(File.Exists(single.ThumbnailPath), single.ThumbnailPath);
+        Assert.True(new FileInfo(single.OneFpsPath!).Length > 0, single.OneFpsPath);
+
         var failed = await Load(broken.Id);
         Assert.False(failed.IsProcessed);
         Assert.False(string.IsNullOrWhiteSpace(failed.FailReason));
+
+        // With the originals gone, each merged chunk still gets outputs of its own, which the chunk
+        // watcher would not take for chunks.
+        await _app.Services.GetRequiredService<SessionPostProcessor>().ProcessSessionAsync(session.Id);
+        var merged = await Db(db => db.Chunks.AsNoTracking().Where(c => c.SourceRecordingId == source.Id && c.Sequence < 2).ToListAsync());
+        foreach (var outputs in new[] { merged.Select(c => c.MergedPath), merged.Select(c => c.WithAudioPath) })
+        {
+            var paths = outputs.ToList();
+            Assert.Equal(2, paths.Distinct().Count());
+            Assert.All(paths, p => Assert.True(File.Exists(p) && !Regex.IsMatch(p!, @"\d{4}\.\w+$"), p));
+        }
     }
 
     [Fact]

@@ -129,15 +129,25 @@ public class ChunkProcessor
         var hasAudio = probe.Contains("Audio:");
 
         // Seeking on the output side decodes up to the frame, which works on chunks with few
-        // keyframes where input seeking finds nothing.
+        // keyframes where input seeking finds nothing. A chunk of one frame has no frame after its
+        // midpoint, so when the seek yields none the first frame is taken.
         var thumbnailPath = baseName + "_thumb.jpg";
-        RunFfmpeg("Thumbnail", $"-i {QuoteArg(input)} -ss {(duration / 2).ToString("F3", CultureInfo.InvariantCulture)} -frames:v 1 -q:v 2 {QuoteArg(thumbnailPath)}", thumbnailPath);
+        var thumbnail = $"-frames:v 1 -q:v 2 {QuoteArg(thumbnailPath)}";
+        try
+        {
+            RunFfmpeg("Thumbnail", $"-i {QuoteArg(input)} -ss {(duration / 2).ToString("F3", CultureInfo.InvariantCulture)} {thumbnail}", thumbnailPath);
+        }
+        catch (InvalidOperationException)
+        {
+            RunFfmpeg("Thumbnail", $"-i {QuoteArg(input)} {thumbnail}", thumbnailPath);
+        }
 
         string? oneFpsPath = null, speedupPath = null, processedPath = null, waveformPath = null, audioSpeedupPath = null;
         if (session.CreateOneFpsVersion)
         {
+            // Rounding up gives every second begun a frame, so a chunk under half a second is not empty.
             oneFpsPath = baseName + "_1fps.ts";
-            RunFfmpeg("One-fps version", $"-i {QuoteArg(input)} -vf fps=1 {video} -an -f mpegts {QuoteArg(oneFpsPath)}", oneFpsPath);
+            RunFfmpeg("One-fps version", $"-i {QuoteArg(input)} -vf fps=1:round=up {video} -an -f mpegts {QuoteArg(oneFpsPath)}", oneFpsPath);
         }
         if (session.Create32xSpeedup)
         {

@@ -1189,7 +1189,7 @@ public class RecordingManager
 
                 _log.Debug($"Restarting source: {recording.Source.Name} (last sequence: {recording.PendingChunkSequence} -> next: {nextSequence})");
 
-                // The new file will be detected by the watcher when FFmpeg creates it
+                // The run's first file is taken up by TakeUpFirstChunk below, later ones by the watcher
                 var process = await StartFfmpegWithFailureDetection(sessionId, recording.SourceRecordingId, recording.Source, recording.BasePath, recording.EncodingConfig, nextSequence);
 
                 // Update the recording with new process

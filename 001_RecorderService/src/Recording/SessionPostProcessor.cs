@@ -169,8 +169,9 @@ public class SessionPostProcessor : IDisposable
 
             var outputDir = Path.GetDirectoryName(primaryPath)!;
             // The name comes from OriginalPath even when the directory comes from the one-fps
-            // file, so the outputs keep the original chunk's base name.
-            var baseName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath);
+            // file, so the outputs keep the original chunk's base name. Once the original is
+            // deleted, the one-fps file names them, so each chunk still has its own outputs.
+            var baseName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath ?? primaryPath);
             var mergedPath = Path.Combine(outputDir, baseName + "_merged.ts");
             var mergedSpeedupPath = Path.Combine(outputDir, baseName + "_merged_32x.ts");
 
@@ -286,7 +287,8 @@ public class SessionPostProcessor : IDisposable
             }
 
             var outputDir = Path.GetDirectoryName(videoPath)!;
-            var baseName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath);
+            // Named like the overlay merge outputs, from the one-fps file once the original is deleted.
+            var baseName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath ?? videoPath);
             var withAudioPath = Path.Combine(outputDir, baseName + "_audio.ts");
             var withAudioSpeedupPath = Path.Combine(outputDir, baseName + "_audio_32x.ts");
 
