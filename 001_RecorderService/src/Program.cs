@@ -20,6 +20,8 @@ var log = new CatalogLogger("recorder", dashboardClient);
 DashboardNotifier.Initialize(isDevMode);
 
 var settings = builder.Configuration.GetSection("Recorder").Get<RecorderSettings>() ?? new RecorderSettings();
+if (settings.DatabasePassword != null)
+    DatabaseInitializer.CatalogPassword = settings.DatabasePassword;
 var connectionString = DatabaseInitializer.BuildConnectionString(settings.DatabaseName, settings.DatabasePort);
 
 // --urls (or ASPNETCORE_URLS) takes precedence over the recorder's own port.

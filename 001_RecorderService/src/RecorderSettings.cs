@@ -9,6 +9,7 @@ public class RecorderSettings
     public string FfmpegPath { get; set; } = "ffmpeg";
     public string DatabaseName { get; set; } = "catalog_recorder";
     public int? DatabasePort { get; set; }
+    public string? DatabasePassword { get; set; }
 
     public string GetSessionDirectory(int sessionId) =>
         Path.Combine(Path.GetFullPath(RecordingsPath), $"session_{sessionId}");

@@ -11,7 +11,11 @@ namespace Catalog.DatabaseSetup;
 public class DatabaseInitializer
 {
     public const string CatalogUser = "catalog";
-    public const string CatalogPassword = "Catalog1";
+    /// <summary>
+    /// The catalog role's password: the role is created with it and connects with it. Each
+    /// installation sets its own (the recorder's Recorder:DatabasePassword setting).
+    /// </summary>
+    public static string CatalogPassword { get; set; } = "Catalog1";
 
     public async Task<bool> TryConnectAsync(string connectionString)
     {
@@ -82,9 +86,9 @@ public class DatabaseInitializer
 
             if (!exists)
             {
-                // Identifiers and passwords cannot be bound as parameters in DDL, so the constants
-                // are spliced in directly.
-                await conn.ExecuteAsync($"CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword}' CREATEDB");
+                // Identifiers and passwords cannot be bound as parameters in DDL, so they are spliced
+                // in directly, the password as a quoted literal.
+                await conn.ExecuteAsync($"CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword.Replace("'", "''")}' CREATEDB");
                 userCreated = true;
             }
 
@@ -153,7 +157,8 @@ public class DatabaseInitializer
                 DO $$
                 BEGIN
                     IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '{CatalogUser}') THEN
-                        CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword}' CREATEDB;
+                        CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword.Replace("'", "''")}' CREATEDB;
+                        RAISE NOTICE 'user created';
                     END IF;
                 END
                 $$;
@@ -185,10 +190,14 @@ public class DatabaseInitializer
             // before the process ends.
             await process.WaitForExitAsync();
 
-            if (process.ExitCode == 0)
-                return SetupResult.Ok($"Database '{databaseName}' set up via sudo", true, true);
-
+            // psql prints the notice on stderr, and the tag of the CREATE DATABASE that gexec ran on
+            // stdout.
+            var output = await process.StandardOutput.ReadToEndAsync();
             var error = await process.StandardError.ReadToEndAsync();
+            if (process.ExitCode == 0)
+                return SetupResult.Ok($"Database '{databaseName}' set up via sudo",
+                    error.Contains("user created"), output.Contains("CREATE DATABASE"));
+
             return SetupResult.Fail($"sudo psql failed: {error}");
         }
         catch (Exception ex)
