@@ -7,6 +7,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using RecorderService.Data;
+using RecorderService.Data.Entities;
+using RecorderService.Recording;
 using RecorderService.Services;
 using Xunit;
 
@@ -166,7 +168,8 @@ public class RecorderApiTests
         try
         {
             await WaitUntil(() => Task.FromResult(seen().Contains("chunkReady")), 60, "chunkReady");
-            await Post("/api/recording/pause");
+            // A second pause while the first is under way does nothing.
+            await Task.WhenAll(Post("/api/recording/pause"), Post("/api/recording/pause"));
             await Post("/api/recording/resume");
             await Post("/api/recording/stop");
         }
@@ -184,6 +187,8 @@ public class RecorderApiTests
         while (expected.Except(seen()).Any() && DateTime.UtcNow < deadline && !reader.IsCompleted)
             await Task.Delay(250);
         Assert.Empty(expected.Except(seen()));
+        Assert.Single(events, e => e.GetProperty("evt").GetString() == "sessionPaused" && e.GetProperty("sessionId").GetInt32() == sessionId);
+        Assert.DoesNotContain(events, e => e.GetProperty("evt").GetString() == "error");
         cts.Cancel();
     }
 
@@ -262,11 +267,23 @@ public class RecorderApiTests
     {
         Assert.False((await Get("/api/status")).GetProperty("sessionId").ValueKind == JsonValueKind.Number, "the app must be idle");
         int interruptedId, pausedId;
+        string basePath;
         using (var scope = _app.Services.CreateScope())
         {
             var sessions = scope.ServiceProvider.GetRequiredService<SessionService>();
             interruptedId = (await sessions.CreateAsync(null, "interrupted")).Id;
             pausedId = (await sessions.CreateAsync(null, "paused")).Id;
+            // A monitor source paused after its chunk 3 was saved.
+            var name = $"restored-{Guid.NewGuid():N}";
+            var device = await scope.ServiceProvider.GetRequiredService<DeviceService>()
+                .CreateOrUpdateAsync(new DeviceCreateRequest("monitor", ":99", name, IsEnabled: true));
+            basePath = scope.ServiceProvider.GetRequiredService<FfmpegHelper>().GetSourceOutputPath(pausedId, "monitor", name);
+            var source = await sessions.CreateSourceRecordingAsync(pausedId, device.Id, "monitor", name, basePath,
+                JsonSerializer.Serialize(MonitorConfig), isPrimary: true);
+            await scope.ServiceProvider.GetRequiredService<ChunkService>().SaveAsync(new Chunk
+            {
+                SessionId = pausedId, SourceRecordingId = source.Id, Sequence = 3, IsProcessed = true, RecordedAt = DateTime.UtcNow
+            });
             var db = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
             var paused = await db.Sessions.FindAsync(pausedId);
             paused!.Status = "paused";
@@ -283,6 +300,17 @@ public class RecorderApiTests
             var status = await Json(await client.GetAsync("/api/status"));
             Assert.True(status.GetProperty("isPaused").GetBoolean());
             Assert.Equal(pausedId, status.GetProperty("sessionId").GetInt32());
+            Assert.Equal(1, status.GetProperty("activeSources").GetInt32());
+
+            status = await Json(await client.PostAsync("/api/recording/resume", null));
+            Assert.True(status.GetProperty("isRecording").GetBoolean());
+            Assert.Equal(1, status.GetProperty("activeSources").GetInt32());
+            var nextChunk = Path.ChangeExtension(basePath, null) + "_0004.ts";
+            await WaitUntil(() => Task.FromResult(File.Exists(nextChunk)), 60, "the chunk after the restored one");
+            await Json(await client.PostAsync("/api/recording/stop", null));
+            var sequences = (await Json(await client.GetAsync($"/api/sessions/{pausedId}/chunks"))).EnumerateArray()
+                .Select(c => c.GetProperty("sequence").GetInt32());
+            Assert.Equal([3, 4], sequences.Order());
         }
         finally
         {

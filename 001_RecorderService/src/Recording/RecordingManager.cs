@@ -5,6 +5,7 @@ using RecorderService.Data;
 using RecorderService.Data.Entities;
 using RecorderService.Services;
 using RecorderService.Sources;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -38,11 +39,14 @@ public class RecordingManager
     private System.Threading.Timer? _uacRecoveryTimer;
     private System.Threading.Timer? _healthCheckTimer;
     private FileSystemWatcher? _chunkWatcher;
-    private readonly Dictionary<int, ActiveSourceRecording> _activeRecordings = new();
+    // Concurrent, because the watcher, the failure handler and the API enumerate and change it
+    // from different threads.
+    private readonly ConcurrentDictionary<int, ActiveSourceRecording> _activeRecordings = new();
 
     // Track failed sources both during recording (to continue with other sources) and after completion (for UI)
     private readonly List<FailedSourceInfo> _failedSources = new();
     private readonly object _failureLock = new();
+    private readonly object _pauseLock = new();
 
     public RecordingManager(
         IServiceScopeFactory scopeFactory,
@@ -114,7 +118,40 @@ public class RecordingManager
                     TotalPausedSeconds = pausedSessionDto.TotalPausedSeconds
                 };
                 _isPaused = true;
-                _log.Info($"Restored paused session {pausedSessionDto.Id}");
+
+                // Its sources are restored as ResumeRecording restarts them: numbering goes on
+                // after the last saved chunk. Failed sources, and those whose device is gone, stay
+                // out.
+                var chunkService = GetChunkService(scope);
+                foreach (var sr in pausedSessionDto.SourceRecordings.Where(sr => sr.Status == "recording" && sr.Device != null))
+                {
+                    var sourceInfo = new SourceInfo
+                    {
+                        DeviceId = sr.Device!.Id,
+                        Type = sr.SourceType,
+                        DeviceIdentifier = sr.Device.DeviceId,
+                        Name = sr.SourceName ?? sr.Device.Name,
+                        DeviceConfig = DeviceConfig.Parse(sr.Config)
+                    };
+                    var source = CreateSource(sourceInfo);
+                    if (source == null)
+                        continue;
+                    var chunks = await chunkService.GetBySourceRecordingAsync(sr.Id);
+                    _activeRecordings[sr.Id] = new ActiveSourceRecording
+                    {
+                        SourceRecordingId = sr.Id,
+                        SessionId = sr.SessionId,
+                        Source = source,
+                        EncodingConfig = BuildEncodingConfig(sourceInfo.DeviceConfig, pausedSessionDto),
+                        BasePath = sr.BasePath!,
+                        Offset = sr.OffsetSeconds,
+                        PendingChunkSequence = chunks.Select(c => c.Sequence).DefaultIfEmpty().Max()
+                    };
+                }
+                // Both run through a pause, as they do for a session paused in this run.
+                StartChunkWatcher(pausedSessionDto.Id);
+                StartHealthCheckTimer(pausedSessionDto.Id);
+                _log.Info($"Restored paused session {pausedSessionDto.Id} with {_activeRecordings.Count} sources");
             }
         }
 
@@ -229,6 +266,7 @@ public class RecordingManager
             var profile = await profileService.GetAsync(request.ProfileId.Value);
             if (profile == null)
             {
+                await sessionService.DeleteAsync(session.Id);
                 throw new InvalidOperationException($"Profile {request.ProfileId} not found");
             }
             // Disabled devices and entries without a loaded device are skipped. The Device!
@@ -265,12 +303,14 @@ public class RecordingManager
             }
             else
             {
+                await sessionService.DeleteAsync(session.Id);
                 throw new InvalidOperationException("No profile specified and no default profile exists");
             }
         }
 
         if (sourcesToRecord.Count == 0)
         {
+            await sessionService.DeleteAsync(session.Id);
             throw new InvalidOperationException("No enabled sources to record");
         }
 
@@ -708,7 +748,7 @@ public class RecordingManager
 
                 // Remove from active recordings - get recording info for pending chunk
                 _activeRecordings.TryGetValue(sourceRecordingId, out failedRecording);
-                _activeRecordings.Remove(sourceRecordingId);
+                _activeRecordings.TryRemove(sourceRecordingId, out _);
                 remainingActiveCount = _activeRecordings.Count;
 
                 // Check if this was the last active source
@@ -1058,19 +1098,22 @@ public class RecordingManager
             throw new InvalidOperationException("No recording session is active");
         }
 
-        // Repeated UAC lines can each call this method. Once the session is paused, later calls
-        // return here.
-        if (_isPaused)
+        // Repeated UAC lines, or pause requests, can each call this method. Once a pause (or a
+        // stop) is under way or the session is paused, later calls return here.
+        lock (_pauseLock)
         {
-            return; // Already paused
+            if (_isPaused || _isStopping)
+            {
+                return; // Already paused
+            }
+
+            // Stays set until the session is marked paused, so the exits of the stopped processes
+            // are not reported as failures.
+            _isStopping = true;
         }
 
         var sessionId = _currentSession.SessionId;
         _log.Info("Pausing recording" + (becauseOfUac ? " (UAC detected)" : ""));
-
-        // Stays set until the session is marked paused, so the exits of the stopped processes are
-        // not reported as failures.
-        _isStopping = true;
 
         // Stop all FFmpeg processes - use quit command first for clean shutdown
         foreach (var kv in _activeRecordings)
@@ -1233,6 +1276,12 @@ public class RecordingManager
             }
             _activeRecordings.Clear();
             _isStopping = false;
+
+            // The watcher and the health check end with the session.
+            _chunkWatcher?.Dispose();
+            _chunkWatcher = null;
+            _healthCheckTimer?.Dispose();
+            _healthCheckTimer = null;
 
             // Mark session as failed
             await sessionService.FailAsync(sessionId);
