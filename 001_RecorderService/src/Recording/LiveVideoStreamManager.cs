@@ -74,31 +74,26 @@ public class LiveVideoStreamManager
 
         _log.Info($" Starting stream for source recording {sourceRecordingId}");
 
+        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+
         // Reject duplicate connections for same source recording
         bool isDuplicate;
-        // The check and the later registration are taken under separate locks. Two connections
-        // arriving together can therefore both pass this check, and the later one overwrites the
-        // dictionary entry.
+        // The check and the registration are taken under one lock, so of two connections arriving
+        // together only the first is registered.
         lock (_activeStreamsLock)
         {
             isDuplicate = _activeStreams.TryGetValue(sourceRecordingId, out var existingCts)
                 && !existingCts.IsCancellationRequested;
+            // Register new stream. CancelStreamsForSource and CancelAllStreams cancel this token.
+            // That stops the loop and the feeder; the socket receiver ends with the socket.
+            if (!isDuplicate)
+                _activeStreams[sourceRecordingId] = linkedCts;
         }
         if (isDuplicate)
         {
             _log.Debug($" Rejecting duplicate connection for source {sourceRecordingId}");
             await CloseWithErrorAsync(webSocket, "Stream already active for this source");
             return;
-        }
-
-        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-
-        // Register new stream
-        lock (_activeStreamsLock)
-        {
-            // CancelStreamsForSource and CancelAllStreams cancel this token. That stops the loop,
-            // the feeder and the socket receiver together.
-            _activeStreams[sourceRecordingId] = linkedCts;
         }
 
         Process? ffmpegProcess = null;
@@ -117,8 +112,10 @@ public class LiveVideoStreamManager
                     while (!linkedCts.Token.IsCancellationRequested &&
                         webSocket.State == WebSocketState.Open)
                     {
+                        // Not cancelled with the stream: a cancelled receive aborts the socket, and the
+                        // close below must still be sent.
                         var receiveResult = await webSocket.ReceiveAsync(
-                            new ArraySegment<byte>(buffer), linkedCts.Token);
+                            new ArraySegment<byte>(buffer), CancellationToken.None);
 
                         if (receiveResult.MessageType == WebSocketMessageType.Close)
                         {
