@@ -37,8 +37,10 @@ public class SessionPostProcessor : IDisposable
         var db = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
 
         // Waiting comes before loading so that the chunk paths read below reflect the finished
-        // per-chunk work. Failed chunks count as done, so they do not block the wait.
-        await WaitForSessionChunksProcessedAsync(db, sessionId);
+        // per-chunk work. Failed chunks count as done, so they do not block the wait. A timeout is
+        // rethrown inside the try below, so it marks the session's post-processing failed.
+        var waitForChunks = WaitForSessionChunksProcessedAsync(db, sessionId);
+        await Task.WhenAny(waitForChunks);
 
         var session = await db.Sessions
             .Include(s => s.SourceRecordings)
@@ -61,6 +63,7 @@ public class SessionPostProcessor : IDisposable
 
         try
         {
+            await waitForChunks;
             var primary = session.SourceRecordings.FirstOrDefault(sr => sr.IsPrimary);
             var overlay = session.SourceRecordings.FirstOrDefault(sr => sr.IsOverlay);
             var audioSources = session.SourceRecordings.Where(sr => sr.SourceType.Equals("audio", StringComparison.OrdinalIgnoreCase)).ToList();
