@@ -99,10 +99,10 @@ app.MapPost("/api/setup", async (SetupRequest request) =>
 
 // Recording
 app.MapGet("/api/status", (RecordingManager rm) => rm.GetStatusAsync());
-app.MapPost("/api/recording/start", (RecordingManager rm, RecordingStartRequest? request) => Conflict(() => rm.StartRecording(request ?? new RecordingStartRequest())));
-app.MapPost("/api/recording/stop", (RecordingManager rm, string? description) => Conflict(() => rm.StopRecording(description)));
-app.MapPost("/api/recording/pause", (RecordingManager rm) => Conflict(async () => { await rm.PauseRecording(); return await rm.GetStatusAsync(); }));
-app.MapPost("/api/recording/resume", (RecordingManager rm) => Conflict(async () => { await rm.ResumeRecording(); return await rm.GetStatusAsync(); }));
+app.MapPost("/api/recording/start", (RecordingManager rm, RecordingStartRequest? request) => OkOrConflict(() => rm.StartRecording(request ?? new RecordingStartRequest())));
+app.MapPost("/api/recording/stop", (RecordingManager rm, string? description) => OkOrConflict(() => rm.StopRecording(description)));
+app.MapPost("/api/recording/pause", (RecordingManager rm) => OkOrConflict(async () => { await rm.PauseRecording(); return await rm.GetStatusAsync(); }));
+app.MapPost("/api/recording/resume", (RecordingManager rm) => OkOrConflict(async () => { await rm.ResumeRecording(); return await rm.GetStatusAsync(); }));
 
 // Devices
 app.MapGet("/api/devices", (DeviceService s) => s.ListAsync());
@@ -172,7 +172,7 @@ static IResult OkOrNotFound(object? value) => value is null ? Results.NotFound()
 
 static IResult NoContentOrNotFound(bool found) => found ? Results.NoContent() : Results.NotFound();
 
-static async Task<IResult> Conflict<T>(Func<Task<T>> action)
+static async Task<IResult> OkOrConflict<T>(Func<Task<T>> action)
 {
     try
     {

@@ -448,11 +448,11 @@ public class LiveVideoStreamManager
                 }
 
                 // Read whatever new data is available
-                var totalBytesRead = 0;
+                var bytesReadThisPass = 0;
                 try
                 {
                     var bytesRead = await fileStream.ReadAsync(buffer, ct);
-                    totalBytesRead = bytesRead;
+                    bytesReadThisPass = bytesRead;
                     if (bytesRead > 0)
                     {
                         await stdinStream.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
@@ -465,7 +465,7 @@ public class LiveVideoStreamManager
 
                 // A zero-byte read means the reader has caught up with the writer, not that the
                 // file is finished. Polling every 20 ms keeps latency low without a busy loop.
-                if (totalBytesRead == 0)
+                if (bytesReadThisPass == 0)
                 {
                     await Task.Delay(20, ct);
                 }

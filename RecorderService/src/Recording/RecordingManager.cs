@@ -106,16 +106,16 @@ public class RecordingManager
 
             // Only the first paused session is restored into memory. Any other paused sessions
             // keep their paused status in the database.
-            var pausedSessionDto = await sessionService.GetAsync(pausedSessions.Items[0].Id);
-            if (pausedSessionDto != null)
+            var pausedSession = await sessionService.GetAsync(pausedSessions.Items[0].Id);
+            if (pausedSession != null)
             {
                 _currentSession = new ActiveSession
                 {
-                    SessionId = pausedSessionDto.Id,
-                    Description = pausedSessionDto.Description,
-                    StartedAt = pausedSessionDto.StartedAt,
-                    LastPausedAt = pausedSessionDto.PausedAt,
-                    TotalPausedSeconds = pausedSessionDto.TotalPausedSeconds
+                    SessionId = pausedSession.Id,
+                    Description = pausedSession.Description,
+                    StartedAt = pausedSession.StartedAt,
+                    LastPausedAt = pausedSession.PausedAt,
+                    TotalPausedSeconds = pausedSession.TotalPausedSeconds
                 };
                 _isPaused = true;
 
@@ -123,7 +123,7 @@ public class RecordingManager
                 // after the last saved chunk. Failed sources, and those whose device is gone, stay
                 // out.
                 var chunkService = GetChunkService(scope);
-                foreach (var sr in pausedSessionDto.SourceRecordings.Where(sr => sr.Status == "recording" && sr.Device != null))
+                foreach (var sr in pausedSession.SourceRecordings.Where(sr => sr.Status == "recording" && sr.Device != null))
                 {
                     var sourceInfo = new SourceInfo
                     {
@@ -142,16 +142,16 @@ public class RecordingManager
                         SourceRecordingId = sr.Id,
                         SessionId = sr.SessionId,
                         Source = source,
-                        EncodingConfig = BuildEncodingConfig(sourceInfo.DeviceConfig, pausedSessionDto),
+                        EncodingConfig = BuildEncodingConfig(sourceInfo.DeviceConfig, pausedSession),
                         BasePath = sr.BasePath!,
                         Offset = sr.OffsetSeconds,
                         PendingChunkSequence = chunks.Select(c => c.Sequence).DefaultIfEmpty().Max()
                     };
                 }
                 // Both run through a pause, as they do for a session paused in this run.
-                StartChunkWatcher(pausedSessionDto.Id);
-                StartHealthCheckTimer(pausedSessionDto.Id);
-                _log.Info($"Restored paused session {pausedSessionDto.Id} with {_activeRecordings.Count} sources");
+                StartChunkWatcher(pausedSession.Id);
+                StartHealthCheckTimer(pausedSession.Id);
+                _log.Info($"Restored paused session {pausedSession.Id} with {_activeRecordings.Count} sources");
             }
         }
 
@@ -429,7 +429,7 @@ public class RecordingManager
     /// Builds the encoding config from device config (parsed from profile device Config JSON).
     /// Local encoding params use sensible defaults; cloud parameters (codec, bitrate) are optional.
     /// </summary>
-    private static SourceEncodingConfig BuildEncodingConfig(DeviceConfig? deviceConfig, RecorderService.Data.Entities.Session session)
+    private static SourceEncodingConfig BuildEncodingConfig(DeviceConfig? deviceConfig, Session session)
     {
         // Convert bitrate from bits/s to kbits/s (default 750k)
         var maxRateKbps = deviceConfig?.Bitrate.HasValue == true ? deviceConfig.Bitrate.Value / 1000 : 750;
@@ -493,8 +493,7 @@ public class RecordingManager
         // Throws if FFmpeg fails to start within timeout
         var process = await StartFfmpegWithFailureDetection(sessionId, sourceRecording.Id, source, basePath, encodingConfig);
 
-        // Add to active recordings
-        var activeRecording = new ActiveSourceRecording
+        return new ActiveSourceRecording
         {
             SourceRecordingId = sourceRecording.Id,
             SessionId = sessionId,
@@ -505,8 +504,6 @@ public class RecordingManager
             StartedAt = DateTime.UtcNow,
             Offset = 0
         };
-
-        return activeRecording;
     }
 
     /// <summary>

@@ -118,20 +118,20 @@ public class SessionPostProcessor : IDisposable
 
         // Sessions left in "processing" are included so that runs cut off by a restart are picked
         // up again.
-        var pendingSessions = await db.Sessions
+        var pendingSessionIds = await db.Sessions
             .Where(s => s.PostProcessingStatus == "pending" || s.PostProcessingStatus == "processing")
             .Select(s => s.Id)
             .ToListAsync();
 
-        if (pendingSessions.Count == 0)
+        if (pendingSessionIds.Count == 0)
         {
             _log.Debug("No pending sessions to process");
             return;
         }
 
-        _log.Info($"Found {pendingSessions.Count} sessions pending post-processing");
+        _log.Info($"Found {pendingSessionIds.Count} sessions pending post-processing");
 
-        foreach (var sessionId in pendingSessions)
+        foreach (var sessionId in pendingSessionIds)
         {
             _log.Info($"Queuing session {sessionId} for post-processing recovery");
             // These runs are not awaited, so this method returns before they finish. Each run
