@@ -29,21 +29,19 @@ namespace RecorderService.Services
         /// </summary>
         public async Task<List<Chunk>> ListBySessionAsync(int sessionId)
         {
-            var chunks = await _db.Chunks
+            return await _db.Chunks
                 .Include(c => c.SourceRecording)
                 .Where(c => c.SessionId == sessionId)
                 .OrderBy(c => c.SourceRecordingId)
                 .ThenBy(c => c.Sequence)
                 .ToListAsync();
-            return chunks;
         }
 
         public async Task<Chunk> GetAsync(int id)
         {
-            var chunk = await _db.Chunks
+            return await _db.Chunks
                 .Include(c => c.SourceRecording)
                 .FirstOrDefaultAsync(c => c.Id == id);
-            return chunk;
         }
 
         /// <summary>
@@ -94,13 +92,12 @@ namespace RecorderService.Services
         /// </summary>
         public async Task<List<Chunk>> GetPendingProcessingAsync()
         {
-            var chunks = await _db.Chunks
+            return await _db.Chunks
                 .Include(c => c.SourceRecording)
                 .Include(c => c.Session)
                 .Where(c => !c.IsProcessed && !c.IsFailed && c.OriginalPath != null)
                 .OrderBy(c => c.RecordedAt)
                 .ToListAsync();
-            return chunks;
         }
 
         /// <summary>
@@ -108,21 +105,19 @@ namespace RecorderService.Services
         /// </summary>
         public async Task<List<Chunk>> GetUnuploadedAsync()
         {
-            var chunks = await _db.Chunks
+            return await _db.Chunks
                 .Include(c => c.SourceRecording)
                 .Where(c => c.ServerId == null && !c.IsFailed)
                 .OrderBy(c => c.RecordedAt)
                 .ToListAsync();
-            return chunks;
         }
 
         public async Task<List<Chunk>> GetBySourceRecordingAsync(int sourceRecordingId)
         {
-            var chunks = await _db.Chunks
+            return await _db.Chunks
                 .Where(c => c.SourceRecordingId == sourceRecordingId)
                 .OrderBy(c => c.Sequence)
                 .ToListAsync();
-            return chunks;
         }
 
         /// <summary>

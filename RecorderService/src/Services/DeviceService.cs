@@ -22,17 +22,15 @@ namespace RecorderService.Services
 
         public async Task<List<Device>> ListAsync()
         {
-            var devices = await _db.Devices
+            return await _db.Devices
                 .OrderBy(d => d.Type)
                 .ThenBy(d => d.Name)
                 .ToListAsync();
-            return devices;
         }
 
         public async Task<Device?> GetAsync(int id)
         {
-            var device = await _db.Devices.FindAsync(id);
-            return device;
+            return await _db.Devices.FindAsync(id);
         }
 
         /// <summary>
@@ -40,9 +38,8 @@ namespace RecorderService.Services
         /// </summary>
         public async Task<Device?> GetByDeviceIdAsync(string type, string deviceId)
         {
-            var device = await _db.Devices
+            return await _db.Devices
                 .FirstOrDefaultAsync(d => d.Type == type && d.DeviceId == deviceId);
-            return device;
         }
 
         public async Task<Device> CreateAsync(DeviceCreateRequest request)
