@@ -22,7 +22,7 @@ public class DashboardLogClient : IAsyncDisposable {
 
   public DashboardLogClient(string serviceId, bool isDevMode) {
     _serviceId = serviceId;
-    _dashboardPort = isDevMode ? 61501 : 61001;
+    _dashboardPort = isDevMode ? Ports.Dashboard + Ports.DevOffset : Ports.Dashboard;
 
     // At most 1000 messages wait here. When full, the oldest are dropped, so a long outage cannot
     // grow memory without bound.

@@ -13,12 +13,12 @@ public static class DashboardNotifier {
   /// <summary>
   /// Production port until Initialize is called.
   /// </summary>
-  private static int _dashboardPort = 61001;
+  private static int _dashboardPort = Ports.Dashboard;
 
   /// <summary>Initialize the notifier with the correct dev/prod port</summary>
   public static void Initialize(bool isDevMode) {
     // Dev mode gives 61001 + 500 = 61501.
-    _dashboardPort = isDevMode ? Catalog.Dashboard.Ports.Dashboard + Catalog.Dashboard.Ports.DevOffset : Catalog.Dashboard.Ports.Dashboard;
+    _dashboardPort = isDevMode ? Ports.Dashboard + Ports.DevOffset : Ports.Dashboard;
   }
 
   /// <summary>
