@@ -25,7 +25,7 @@ public partial class AddPostProcessingStatus : Migration
             type: "text",
             nullable: true);
 
-        // Existing rows get an empty string, not pending, done or failed, so code reading the
+        // Existing rows get an empty string, not pending, completed or failed, so code reading the
         // status must handle "" until those rows are backfilled. Twenty characters matches the
         // session status column.
         migrationBuilder.AddColumn<string>(
